@@ -45,12 +45,17 @@ public class SyvaTroTests
         SyvaTro s = new SyvaTro();
         s.SetState(State.SetDefaults);
         settings?.Invoke(s);
+        Load(s, type, value, bars);
+        s.SetState(State.Terminated);
+        return s;
+    }
+
+    private static void Load(SyvaTro s, BarsPeriodType type, int value, double[][] bars)
+    {
         s.Load(new BarsPeriod { BarsPeriodType = type, Value = value }, 0.25);
         int step = type == BarsPeriodType.Minute ? value : type == BarsPeriodType.Day ? 1440 * value : 1;
         for (int i = 0; i < bars.Length; i++)
             s.AddBar(T(9, 30).AddMinutes(step * (i + 1)), bars[i][0], bars[i][1], bars[i][2], bars[i][3]);
-        s.SetState(State.Terminated);
-        return s;
     }
 
     private static SyvaTro M1(double[][] bars, Action<SyvaTro> settings = null) { return Chart(BarsPeriodType.Minute, 1, bars, settings); }
@@ -75,11 +80,8 @@ public class SyvaTroTests
     {
         SyvaTro s = new SyvaTro();
         s.SetState(State.SetDefaults);
-        foreach (double[][] bars in new[] { With(Bullish, Flat(102.5, 103.5, 104.5)), Mirror(Bullish) })
-        {
-            s.Load(new BarsPeriod { BarsPeriodType = BarsPeriodType.Minute, Value = 1 }, 0.25);
-            for (int i = 0; i < bars.Length; i++) s.AddBar(T(9, 31 + i), bars[i][0], bars[i][1], bars[i][2], bars[i][3]);
-        }
+        Load(s, BarsPeriodType.Minute, 1, With(Bullish, Flat(102.5, 103.5, 104.5)));
+        Load(s, BarsPeriodType.Minute, 1, Mirror(Bullish));
         Assert.Equal(new[] { Zone + "_DN", Zone + "_MID", Zone + "_RECT", Zone + "_TXT", Zone + "_UP" }, s.DrawObjects.Keys);
         Assert.Equal(99.5, s.DrawObjects[Zone + "_UP"].StartY);
     }
