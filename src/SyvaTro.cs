@@ -276,8 +276,8 @@ namespace NinjaTrader.NinjaScript.Indicators
         {
             if (upper <= lower) return false;
             // Example: with TickSize 0.25, a 0.5 gap is 2 ticks and is kept when MinimoTicks is 1
-            // or 2.
-            if ((upper - lower) / TickSize < MinimoTicks) return false;
+            // or 2. The count is rounded, so that with TickSize 0.1 a 0.2 gap still counts 2 ticks.
+            if (Math.Round((upper - lower) / TickSize, 6) < MinimoTicks) return false;
             if (!ExigirMesmaDirecao) return true;
             if (direction == GapDirection.Bullish)
                 return a.Close > a.Open && b.Close > b.Open && c.Close > c.Open;
@@ -350,6 +350,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     g.State = GapState.IFVG;
                     g.CurrentDirection = GapDirection.Bearish;
                     g.Retested = false;
+                    g.InvertedOn = bar;
                     return;
                 }
 
@@ -375,6 +376,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     g.State = GapState.IFVG;
                     g.CurrentDirection = GapDirection.Bullish;
                     g.Retested = false;
+                    g.InvertedOn = bar;
                     return;
                 }
 
@@ -392,12 +394,17 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         private void ProcessarIFVG(GapZone g, bool tfClosed, TfBar bar)
         {
+            // The aggregated bar that inverted the zone also holds the prices from before the
+            // break, so on it only each later primary bar can retest, and its close adds none.
+            bool barraDaInversao = bar == g.InvertedOn;
+            double high = barraDaInversao ? (tfClosed ? double.MinValue : High[0]) : bar.High;
+            double low = barraDaInversao ? (tfClosed ? double.MaxValue : Low[0]) : bar.Low;
             if (g.CurrentDirection == GapDirection.Bearish)
             {
                 // A bearish iFVG comes from a bullish gap broken downward, and a retest is price
                 // rising back to its lower edge. It is invalidated only by a closed bar closing
                 // above the upper edge, whatever ExigirFechamentoParaInversao says.
-                if (!g.Retested && bar.High >= g.Lower) g.Retested = true;
+                if (!g.Retested && high >= g.Lower) g.Retested = true;
                 if (tfClosed && bar.Close > g.Upper) { g.State = GapState.Invalidated; Remover(g); }
             }
             else
@@ -405,7 +412,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 // A bullish iFVG comes from a bearish gap broken upward, and a retest is price
                 // falling back to its upper edge. Invalidation always needs a closed bar closing
                 // below the lower edge.
-                if (!g.Retested && bar.Low <= g.Upper) g.Retested = true;
+                if (!g.Retested && low <= g.Upper) g.Retested = true;
                 if (tfClosed && bar.Close < g.Lower) { g.State = GapState.Invalidated; Remover(g); }
             }
         }
@@ -653,6 +660,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             public GapDirection CurrentDirection;
             public GapState State;
             public bool Retested;
+            public TfBar InvertedOn;
         }
 
         #endregion

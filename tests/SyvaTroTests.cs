@@ -211,6 +211,8 @@ public class SyvaTroTests
         {
             Assert.Equal(new[] { "iFVG M5" }, Texts(M1(side(bars), settings)));
             Assert.Empty(M1(side(With(bars, Flat(102))), settings).DrawObjects);
+            // A bar that stays past the zone after the wick is no retest, though the bucket began on its other side.
+            Assert.Equal(new[] { "iFVG M5" }, Texts(M1(side(With(bars.Take(22).ToArray(), Flat(99))), x => { settings(x); x.OcultarIFVGDepoisPrimeiroReteste = true; })));
         }
     }
 
