@@ -30,8 +30,6 @@ namespace System.Windows.Media
         public Brush Clone() { return new Brush(Name) { opacity = opacity }; }
 
         public void Freeze() { frozen = true; }
-
-        public override string ToString() { return Name; }
     }
 
     public static class Brushes
