@@ -18,8 +18,7 @@ using NinjaTrader.NinjaScript.DrawingTools;
 using NinjaTrader.Custom;
 using SharpDX;
 using SharpDX.Direct2D1;
-using SmcBrush = System.Windows.Media.Brush;
-using SmcColorConverter = System.Windows.Media.ColorConverter;
+using Brush = System.Windows.Media.Brush;
 #endregion
 
 namespace NinjaTrader.NinjaScript.Indicators
@@ -445,14 +444,14 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (!DeveMostrar(g)) { Remover(g); return; }
 
             int startBarsAgo = StartBarsAgo(g);
-            SmcBrush cor = g.State == GapState.FVG
+            Brush cor = g.State == GapState.FVG
                 ? (g.CurrentDirection == GapDirection.Bullish ? CorFVGAlta : CorFVGBaixa)
                 : (g.CurrentDirection == GapDirection.Bullish ? CorIFVGAlta : CorIFVGBaixa);
             int percentualProprio = g.State == GapState.FVG
                 ? (g.CurrentDirection == GapDirection.Bullish ? OpacidadeFVGAlta : OpacidadeFVGBaixa)
                 : (g.CurrentDirection == GapDirection.Bullish ? OpacidadeIFVGAlta : OpacidadeIFVGBaixa);
 
-            SmcBrush corContorno;
+            Brush corContorno;
             int espessuraContorno;
             int opacidadeContorno;
             if (g.State == GapState.FVG && g.CurrentDirection == GapDirection.Bullish)
@@ -479,7 +478,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 espessuraContorno = EspessuraContornoIFVGBaixa;
                 opacidadeContorno = OpacidadeContornoIFVGBaixa;
             }
-            SmcBrush corContornoFinal = AplicarOpacidade(corContorno, opacidadeContorno);
+            Brush corContornoFinal = AplicarOpacidade(corContorno, opacidadeContorno);
 
             string tag = Tag(g);
             // Reusing the same tags on every call replaces the existing objects, which is how the
@@ -499,7 +498,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 RemoveDrawObject(tag + "_TXT");
         }
 
-        private void DesenharTexto(GapZone g, int startBarsAgo, SmcBrush cor)
+        private void DesenharTexto(GapZone g, int startBarsAgo, Brush cor)
         {
             string prefixo = g.State == GapState.IFVG ? "iFVG" : "FVG";
             string texto = prefixo + " " + g.Label;
@@ -546,7 +545,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             RemoveDrawObject(tag + "_TXT");
         }
 
-        private SmcBrush AplicarOpacidade(SmcBrush brush, int percentual)
+        private Brush AplicarOpacidade(Brush brush, int percentual)
         {
             if (brush == null) return Brushes.Transparent;
             try
@@ -554,7 +553,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 // Shared brushes such as Brushes.LimeGreen are frozen and cannot take a new
                 // Opacity. A clone is therefore changed and frozen again so it can be used off the
                 // UI thread. If cloning fails, the brush is returned at its own opacity.
-                SmcBrush clone = brush.Clone();
+                Brush clone = brush.Clone();
                 clone.Opacity = Math.Max(0, Math.Min(100, percentual)) / 100.0;
                 clone.Freeze();
                 return clone;
@@ -857,39 +856,39 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         [XmlIgnore]
         [Display(Name = "Cor FVG Alta", GroupName = "09. Cores", Order = 1)]
-        public SmcBrush CorFVGAlta { get; set; }
+        public Brush CorFVGAlta { get; set; }
 
         [XmlIgnore]
         [Display(Name = "Cor FVG Baixa", GroupName = "09. Cores", Order = 2)]
-        public SmcBrush CorFVGBaixa { get; set; }
+        public Brush CorFVGBaixa { get; set; }
 
         [XmlIgnore]
         [Display(Name = "Cor iFVG Alta", GroupName = "09. Cores", Order = 3)]
-        public SmcBrush CorIFVGAlta { get; set; }
+        public Brush CorIFVGAlta { get; set; }
 
         [XmlIgnore]
         [Display(Name = "Cor iFVG Baixa", GroupName = "09. Cores", Order = 4)]
-        public SmcBrush CorIFVGBaixa { get; set; }
+        public Brush CorIFVGBaixa { get; set; }
 
         [XmlIgnore]
         [Display(Name = "Cor contorno FVG Alta", GroupName = "09. Cores", Order = 5)]
-        public SmcBrush CorContornoFVGAlta { get; set; }
+        public Brush CorContornoFVGAlta { get; set; }
 
         [XmlIgnore]
         [Display(Name = "Cor contorno FVG Baixa", GroupName = "09. Cores", Order = 6)]
-        public SmcBrush CorContornoFVGBaixa { get; set; }
+        public Brush CorContornoFVGBaixa { get; set; }
 
         [XmlIgnore]
         [Display(Name = "Cor contorno iFVG Alta", GroupName = "09. Cores", Order = 7)]
-        public SmcBrush CorContornoIFVGAlta { get; set; }
+        public Brush CorContornoIFVGAlta { get; set; }
 
         [XmlIgnore]
         [Display(Name = "Cor contorno iFVG Baixa", GroupName = "09. Cores", Order = 8)]
-        public SmcBrush CorContornoIFVGBaixa { get; set; }
+        public Brush CorContornoIFVGBaixa { get; set; }
 
         [XmlIgnore]
         [Display(Name = "Cor linha média", GroupName = "09. Cores", Order = 9)]
-        public SmcBrush CorLinhaMedia { get; set; }
+        public Brush CorLinhaMedia { get; set; }
 
         #endregion
     }

@@ -48,7 +48,4 @@ namespace System.Windows.Media
             return b;
         }
     }
-
-    // Only named by an alias in src/SyvaTro.cs.
-    public class ColorConverter { }
 }
