@@ -343,8 +343,8 @@ namespace NinjaTrader.NinjaScript.Indicators
                 // makes an iFVG rather than a mitigated zone. When a close is required, a bar
                 // still being built cannot invert. A wick below the lower edge then mitigates the
                 // zone first at any percentage, unless mitigation also needs a close.
-                bool invalidbyClose = ExigirFechamentoParaInversao ? (tfClosed && bar.Close < g.Lower) : (bar.Low < g.Lower);
-                if (invalidbyClose)
+                bool inverted = ExigirFechamentoParaInversao ? (tfClosed && bar.Close < g.Lower) : (bar.Low < g.Lower);
+                if (inverted)
                 {
                     g.State = GapState.IFVG;
                     g.CurrentDirection = GapDirection.Bearish;
@@ -369,8 +369,8 @@ namespace NinjaTrader.NinjaScript.Indicators
             }
             else
             {
-                bool invalidbyClose = ExigirFechamentoParaInversao ? (tfClosed && bar.Close > g.Upper) : (bar.High > g.Upper);
-                if (invalidbyClose)
+                bool inverted = ExigirFechamentoParaInversao ? (tfClosed && bar.Close > g.Upper) : (bar.High > g.Upper);
+                if (inverted)
                 {
                     g.State = GapState.IFVG;
                     g.CurrentDirection = GapDirection.Bullish;
@@ -447,7 +447,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             Brush cor = g.State == GapState.FVG
                 ? (g.CurrentDirection == GapDirection.Bullish ? CorFVGAlta : CorFVGBaixa)
                 : (g.CurrentDirection == GapDirection.Bullish ? CorIFVGAlta : CorIFVGBaixa);
-            int percentualProprio = g.State == GapState.FVG
+            int opacidadePreenchimento = g.State == GapState.FVG
                 ? (g.CurrentDirection == GapDirection.Bullish ? OpacidadeFVGAlta : OpacidadeFVGBaixa)
                 : (g.CurrentDirection == GapDirection.Bullish ? OpacidadeIFVGAlta : OpacidadeIFVGBaixa);
 
@@ -483,7 +483,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             string tag = Tag(g);
             // Reusing the same tags on every call replaces the existing objects, which is how the
             // right end of the zone follows the current bar.
-            Draw.Rectangle(this, tag + "_RECT", false, startBarsAgo, g.Upper, 0, g.Lower, Brushes.Transparent, cor, percentualProprio);
+            Draw.Rectangle(this, tag + "_RECT", false, startBarsAgo, g.Upper, 0, g.Lower, Brushes.Transparent, cor, opacidadePreenchimento);
             Draw.Line(this, tag + "_UP", false, startBarsAgo, g.Upper, 0, g.Upper, corContornoFinal, DashStyleHelper.Dash, espessuraContorno);
             Draw.Line(this, tag + "_DN", false, startBarsAgo, g.Lower, 0, g.Lower, corContornoFinal, DashStyleHelper.Dash, espessuraContorno);
 
