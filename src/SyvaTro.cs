@@ -37,7 +37,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         protected override void OnStateChange()
         {
-            if (State == NinjaTrader.NinjaScript.State.SetDefaults)
+            if (State == State.SetDefaults)
             {
                 Name = "SyvaTro";
                 Description = "FVG e iFVG multi-timeframe com linha média CE 50%.";
@@ -104,7 +104,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 OpacidadeContornoIFVGBaixa = 100;
                 CorLinhaMedia = Brushes.Gold;
             }
-            else if (State == NinjaTrader.NinjaScript.State.DataLoaded)
+            else if (State == State.DataLoaded)
             {
                 // DataLoaded can run again on reload, so ids and lists start over, and so do the
                 // tags.
@@ -119,7 +119,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 else primaryMinutes = 0;
                 CriarEngines();
             }
-            else if (State == NinjaTrader.NinjaScript.State.Terminated)
+            else if (State == State.Terminated)
             {
                 gaps.Clear();
                 engines.Clear();
@@ -532,7 +532,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         private string Tag(GapZone g)
         {
             // Slot and Id together keep the tags of every zone distinct across engines.
-            return "SyvaTro_S" + g.Slot.ToString() + "_" + g.Id.ToString();
+            return "SyvaTro_S" + g.Slot + "_" + g.Id;
         }
 
         private void Remover(GapZone g)
